@@ -818,6 +818,22 @@ namespace AprsSimple
             }
         }
 
+        /// <summary>
+        /// The nearest element of type T at or above the given one in the visual tree, or null.
+        /// </summary>
+        private static T? FindAncestor<T>(DependencyObject? current) where T : DependencyObject
+        {
+            while (current != null)
+            {
+                if (current is T match) return match;
+                // Text elements such as Run are not visuals, so they are walked up the logical tree.
+                current = current is System.Windows.Media.Visual
+                    ? System.Windows.Media.VisualTreeHelper.GetParent(current)
+                    : LogicalTreeHelper.GetParent(current);
+            }
+            return null;
+        }
+
         private void MainWindow_Closing(object? sender, CancelEventArgs e)
         {
             // Settings are saved before the services are disposed, while the window still counts
