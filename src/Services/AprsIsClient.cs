@@ -35,6 +35,12 @@ public class AprsIsClient : IDisposable
     private string _groupChannel = "ODC";
     private List<string> _watchedCallsigns = [];
 
+    /// <summary>
+    /// The feed server RunLoopAsync connects to; a change applies from the next connection.
+    /// </summary>
+    public string Host { get; set; } = DefaultHost;
+    public int Port { get; set; } = DefaultPort;
+
     public event Action<AprsPositionPacket>? PacketReceived;
     public event Action<AprsMessagePacket>? MessageReceived;
     public event Action<string>? StatusChanged;
@@ -140,9 +146,9 @@ public class AprsIsClient : IDisposable
         {
             try
             {
-                StatusChanged?.Invoke($"Connecting to {DefaultHost}:{DefaultPort}...");
+                StatusChanged?.Invoke($"Connecting to {Host}:{Port}...");
                 using var tcp = new TcpClient();
-                await tcp.ConnectAsync(DefaultHost, DefaultPort, ct);
+                await tcp.ConnectAsync(Host, Port, ct);
 
                 using NetworkStream stream = tcp.GetStream();
                 using var reader = new StreamReader(stream, Encoding.ASCII);
