@@ -134,6 +134,7 @@ public class AprsIsTests
             BeaconComments = new() { "first", "second" }
         };
 
+        Assert.False(await a.Beacon.SendBeaconNowAsync(new AppSettings { MyCallsign = "AA1AA" }));
         Assert.True(await a.Beacon.SendBeaconNowAsync(settings));
         await Until(() => b.Positions.Any(p => p.Comment == "first"));
         var pos = b.Positions.Single();
@@ -163,6 +164,28 @@ public class AprsIsTests
         await Until(() => a.Raw.Count(l => l.EndsWith($":AA1AA    :ack{id}")) == 2);
         var msg = Assert.Single(b.Incoming);
         Assert.Equal(("AA1AA", "Hello B", id), (msg.FromCall, msg.Text, msg.MsgId));
+    }
+
+    [Fact]
+    public async Task RejectedMessage_IsMarkedRejected_AndALaterAckIsIgnored()
+    {
+        using var server = new AprsIsServer(0);
+        using var a = new Station(server.Port, "AA1AA", "111");
+        using var b = new Station(server.Port, "BB2BB", "222");
+        await Task.WhenAll(a.LoggedInAsync(), b.LoggedInAsync());
+        await Until(() => a.Client.CanTransmit && b.Client.CanTransmit);
+
+        // CC3CC is not logged in; B's connection sends its answers.
+        string? id = await a.Messages.SendMessageAsync("AA1AA", "CC3CC", "Hello C");
+        await b.Client.SendPacketAsync($"CC3CC>APRS,TCPIP*::AA1AA    :rej{id}");
+        await Until(() => a.Acks.Contains($"{id} [rej] False"));
+        await b.Client.SendPacketAsync($"CC3CC>APRS,TCPIP*::AA1AA    :ack{id}");
+        // A handles its lines in order, so once this group post is in, the ack was handled.
+        await b.Messages.SendGroupMessageAsync("BB2BB", "ODC", "sync");
+        await Until(() => a.Group.Any());
+
+        Assert.Contains("Rejected by CC3CC", a.SendStatuses);
+        Assert.DoesNotContain($"{id} [✓] True", a.Acks);
     }
 
     [Fact]
