@@ -11,7 +11,7 @@ namespace AprsSimple.Models;
 public class WatchedStation : INotifyPropertyChanged
 {
     private string? _tag;
-    private bool _isEnabled;
+    private bool _isEnabled = true;
     private double? _distanceKm;
     private string? _cardinalDirection;
 

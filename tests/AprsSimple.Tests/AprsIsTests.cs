@@ -57,6 +57,36 @@ public class AprsIsTests
         Assert.True(condition(), "the awaited event did not come");
     }
 
+    /// <summary>
+    /// A stand-in server with two verified stations, AA1AA and BB2BB, logged in.
+    /// </summary>
+    private sealed class Pair : IDisposable
+    {
+        public readonly AprsIsServer Server = new(0);
+        public readonly Station A, B;
+
+        private Pair(params string[] watchedByB)
+        {
+            A = new Station(Server.Port, "AA1AA", "111");
+            B = new Station(Server.Port, "BB2BB", "222", watchedByB);
+        }
+
+        public static async Task<Pair> ConnectAsync(params string[] watchedByB)
+        {
+            var pair = new Pair(watchedByB);
+            await Task.WhenAll(pair.A.LoggedInAsync(), pair.B.LoggedInAsync());
+            await Until(() => pair.A.Client.CanTransmit && pair.B.Client.CanTransmit);
+            return pair;
+        }
+
+        public void Dispose()
+        {
+            A.Dispose();
+            B.Dispose();
+            Server.Dispose();
+        }
+    }
+
     [Fact]
     public async Task Connect_LogsInWithTheBuiltFilter_AndReportsTxRx()
     {
@@ -123,11 +153,8 @@ public class AprsIsTests
     [Fact]
     public async Task BeaconNow_AndTheConfiguredLoop_ReachAnotherClient()
     {
-        using var server = new AprsIsServer(0);
-        using var a = new Station(server.Port, "AA1AA", "111");
-        using var b = new Station(server.Port, "BB2BB", "222", "AA1AA");
-        await Task.WhenAll(a.LoggedInAsync(), b.LoggedInAsync());
-        await Until(() => a.Client.CanTransmit);
+        using var pair = await Pair.ConnectAsync("AA1AA");
+        var (a, b) = (pair.A, pair.B);
         var settings = new AppSettings
         {
             MyCallsign = "AA1AA", Passcode = "111", MyLatitude = 47.6062, MyLongitude = -122.3321,
@@ -149,11 +176,8 @@ public class AprsIsTests
     [Fact]
     public async Task DirectMessage_ArrivesOnce_AndIsAcked()
     {
-        using var server = new AprsIsServer(0);
-        using var a = new Station(server.Port, "AA1AA", "111");
-        using var b = new Station(server.Port, "BB2BB", "222");
-        await Task.WhenAll(a.LoggedInAsync(), b.LoggedInAsync());
-        await Until(() => a.Client.CanTransmit && b.Client.CanTransmit);
+        using var pair = await Pair.ConnectAsync();
+        var (a, b) = (pair.A, pair.B);
 
         string? id = await a.Messages.SendMessageAsync("AA1AA", "bb2bb", "Hello B");
         Assert.NotNull(id);
@@ -169,11 +193,8 @@ public class AprsIsTests
     [Fact]
     public async Task RejectedMessage_IsMarkedRejected_AndALaterAckIsIgnored()
     {
-        using var server = new AprsIsServer(0);
-        using var a = new Station(server.Port, "AA1AA", "111");
-        using var b = new Station(server.Port, "BB2BB", "222");
-        await Task.WhenAll(a.LoggedInAsync(), b.LoggedInAsync());
-        await Until(() => a.Client.CanTransmit && b.Client.CanTransmit);
+        using var pair = await Pair.ConnectAsync();
+        var (a, b) = (pair.A, pair.B);
 
         // CC3CC is not logged in; B's connection sends its answers.
         string? id = await a.Messages.SendMessageAsync("AA1AA", "CC3CC", "Hello C");
@@ -191,11 +212,8 @@ public class AprsIsTests
     [Fact]
     public async Task GroupMessage_ReachesTheOtherClientOfTheChannel()
     {
-        using var server = new AprsIsServer(0);
-        using var a = new Station(server.Port, "AA1AA", "111");
-        using var b = new Station(server.Port, "BB2BB", "222");
-        await Task.WhenAll(a.LoggedInAsync(), b.LoggedInAsync());
-        await Until(() => a.Client.CanTransmit);
+        using var pair = await Pair.ConnectAsync();
+        var (a, b) = (pair.A, pair.B);
 
         Assert.True(await a.Messages.SendGroupMessageAsync("AA1AA", "odc", "hello group"));
 
