@@ -102,9 +102,9 @@ public class VoiceAlertService : IDisposable
     private async Task SpeakAsync(string callsign, string text, string? voice, int volumePercent)
     {
         await _speechLock.WaitAsync();
-        SpeakingStateChanged?.Invoke(callsign, true);
         try
         {
+            SpeakingStateChanged?.Invoke(callsign, true);
             await Task.Run(() =>
             {
                 // The given voice if installed, else the selected one.
