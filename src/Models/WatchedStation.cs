@@ -14,6 +14,8 @@ public class WatchedStation : INotifyPropertyChanged
     private bool _isEnabled = true;
     private double? _distanceKm;
     private string? _cardinalDirection;
+    private bool _isSpeaking;
+    private bool _hasUnreadMessage;
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
@@ -32,8 +34,8 @@ public class WatchedStation : INotifyPropertyChanged
     public int FarToneHz { get; set; } = 1400;
     public bool? DistanceVolumeOverride { get; set; }
 
-    public bool IsSpeaking { get; set; }
-    public bool HasUnreadMessage { get; set; }
+    public bool IsSpeaking { get => _isSpeaking; set => Set(ref _isSpeaking, value); }
+    public bool HasUnreadMessage { get => _hasUnreadMessage; set => Set(ref _hasUnreadMessage, value); }
 
     public double? Latitude { get; set; }
     public double? Longitude { get; set; }

@@ -11,12 +11,15 @@ public static class AprsParser
 {
     /// <summary>
     /// Returns the position of a report with data type '!', '=', '/' or '@' (the last two carry a
-    /// 7-character timestamp first), uncompressed or compressed; null for any other line.
+    /// 7-character timestamp first), uncompressed or compressed, or of a Mic-E report (data type
+    /// '`' or an apostrophe); null for any other line.
     /// </summary>
     public static AprsPositionPacket? Parse(string line)
     {
         if (!TrySplit(line, out string source, out string info) || info.Length == 0)
             return null;
+        if (info[0] is '`' or '\'')
+            return ParseMicE(line, source, info);
 
         string? body = info[0] switch
         {
@@ -102,6 +105,55 @@ public static class AprsParser
     {
         string from = call.Trim().ToUpperInvariant();
         return $"{from}>APRS,TCPIP*:={FormatDegrees(lat, 2, 'N', 'S')}{symbolTable}{FormatDegrees(lon, 3, 'E', 'W')}{symbolCode}{comment}";
+    }
+
+    /// <summary>
+    /// Mic-E: the destination's first six characters hold the latitude digits (DDMM.hh) and the
+    /// north, longitude-offset and west flags; info bytes 1-3 hold the longitude degrees, minutes
+    /// and hundredths plus 28, bytes 4-6 speed and course, 7 and 8 the symbol; then the comment.
+    /// </summary>
+    private static AprsPositionPacket? ParseMicE(string line, string source, string info)
+    {
+        string destination = line[(line.IndexOf('>') + 1)..].Split(',', ':')[0];
+        if (destination.Length < 6 || info.Length < 9)
+            return null;
+
+        var digits = new int[6];
+        for (int i = 0; i < 6; i++)
+        {
+            char c = destination[i];
+            int? digit = c switch
+            {
+                >= '0' and <= '9' => c - '0',
+                >= 'A' and <= 'J' => c - 'A',
+                >= 'P' and <= 'Y' => c - 'P',
+                'K' or 'L' or 'Z' => 0,
+                _ => null
+            };
+            if (digit is null)
+                return null;
+            digits[i] = digit.Value;
+        }
+        static bool Flag(char c) => c is >= 'P' and <= 'Z';
+
+        double lat = digits[0] * 10 + digits[1] + (digits[2] * 10 + digits[3] + (digits[4] * 10 + digits[5]) / 100.0) / 60;
+        int degrees = info[1] - 28 + (Flag(destination[4]) ? 100 : 0);
+        if (degrees is >= 180 and <= 189)
+            degrees -= 80;
+        else if (degrees is >= 190 and <= 199)
+            degrees -= 190;
+        int minutes = info[2] - 28;
+        if (minutes >= 60)
+            minutes -= 60;
+        double lon = degrees + (minutes + (info[3] - 28) / 100.0) / 60;
+        if (!Flag(destination[3]))
+            lat = -lat;
+        if (Flag(destination[5]))
+            lon = -lon;
+
+        if (Math.Abs(lat) > 90 || Math.Abs(lon) > 180)
+            return null;
+        return new AprsPositionPacket(source, lat, lon, info[9..], line);
     }
 
     private static bool TrySplit(string line, out string source, out string info)

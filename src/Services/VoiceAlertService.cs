@@ -25,10 +25,13 @@ public class VoiceAlertService : IDisposable
 
     private readonly SpeechSynthesizer _synth = new();
     private readonly SemaphoreSlim _speechLock = new(1, 1);
+    private readonly string _defaultVoice;
     private string? _selectedVoice;
 
     /// <summary>Fires when speech for a station starts and ends. Args: (callsign, isSpeaking).</summary>
     public event Action<string, bool>? SpeakingStateChanged;
+
+    public VoiceAlertService() => _defaultVoice = _synth.Voice.Name;
 
     public List<string> GetInstalledVoices() =>
         _synth.GetInstalledVoices().Where(v => v.Enabled).Select(v => v.VoiceInfo.Name).ToList();
@@ -107,9 +110,9 @@ public class VoiceAlertService : IDisposable
             SpeakingStateChanged?.Invoke(callsign, true);
             await Task.Run(() =>
             {
-                // The given voice if installed, else the selected one.
+                // The given voice if installed, else the selected one, else the synthesizer's default.
                 var installed = GetInstalledVoices();
-                string? name = new[] { voice, _selectedVoice }.FirstOrDefault(v => v is not null && installed.Contains(v));
+                string? name = new[] { voice, _selectedVoice, _defaultVoice }.FirstOrDefault(v => v is not null && installed.Contains(v));
                 if (name is not null)
                     _synth.SelectVoice(name);
                 _synth.Volume = Math.Clamp(volumePercent, 0, 100);

@@ -32,6 +32,11 @@ public class AprsParserTests
         Assert.Equal(49.5, compressed.Latitude, 3);
         Assert.Equal(-72.75, compressed.Longitude, 3);
         Assert.Equal("Comp", compressed.Comment);
+
+        // Mic-E: latitude in the destination, longitude in the info bytes.
+        var micE = AprsParser.Parse("KB1XYZ-9>490S5P,WIDE1-1,qAR,N0CALL:`dYgl!(>/mobile");
+        Assert.NotNull(micE);
+        Assert.Equal(("KB1XYZ-9", 49.0583, -72.0292, "mobile"), (micE.Callsign, Math.Round(micE.Latitude, 4), Math.Round(micE.Longitude, 4), micE.Comment));
     }
 
     [Fact]
