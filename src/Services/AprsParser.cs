@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Linq;
 
 namespace AprsSimple.Services;
 
@@ -118,25 +119,22 @@ public static class AprsParser
         if (destination.Length < 6 || info.Length < 9)
             return null;
 
-        var digits = new int[6];
-        for (int i = 0; i < 6; i++)
+        // The latitude digits as "DDMM.hh", K, L and Z being the blanks that ParseDegrees counts as 0.
+        string digits = string.Concat(destination[..6].Select(c => c switch
         {
-            char c = destination[i];
-            int? digit = c switch
-            {
-                >= '0' and <= '9' => c - '0',
-                >= 'A' and <= 'J' => c - 'A',
-                >= 'P' and <= 'Y' => c - 'P',
-                'K' or 'L' or 'Z' => 0,
-                _ => null
-            };
-            if (digit is null)
-                return null;
-            digits[i] = digit.Value;
-        }
+            >= '0' and <= '9' => c,
+            >= 'A' and <= 'J' => (char)('0' + c - 'A'),
+            >= 'P' and <= 'Y' => (char)('0' + c - 'P'),
+            'K' or 'L' or 'Z' => ' ',
+            _ => '?'
+        }));
+        if (digits.Contains('?'))
+            return null;
         static bool Flag(char c) => c is >= 'P' and <= 'Z';
 
-        double lat = digits[0] * 10 + digits[1] + (digits[2] * 10 + digits[3] + (digits[4] * 10 + digits[5]) / 100.0) / 60;
+        if (ParseDegrees($"{digits[..4]}.{digits[4..]}{(Flag(destination[3]) ? 'N' : 'S')}", 2, 'N', 'S') is not { } lat)
+            return null;
+
         int degrees = info[1] - 28 + (Flag(destination[4]) ? 100 : 0);
         if (degrees is >= 180 and <= 189)
             degrees -= 80;
@@ -146,8 +144,6 @@ public static class AprsParser
         if (minutes >= 60)
             minutes -= 60;
         double lon = degrees + (minutes + (info[3] - 28) / 100.0) / 60;
-        if (!Flag(destination[3]))
-            lat = -lat;
         if (Flag(destination[5]))
             lon = -lon;
 
