@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows;
@@ -54,7 +55,9 @@ public partial class GroupChatWindow : Window
 
 		NicksListBox.ItemsSource = _nicks;
 		UpdateNicksHeader();
-		_nicks.CollectionChanged += (_, _) => UpdateNicksHeader();
+		NotifyCollectionChangedEventHandler nicksChanged = (_, _) => UpdateNicksHeader();
+		_nicks.CollectionChanged += nicksChanged;
+		Closed += (_, _) => _nicks.CollectionChanged -= nicksChanged;
 
 		foreach (var msg in cannedMessages)
 		{

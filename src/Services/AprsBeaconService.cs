@@ -36,9 +36,10 @@ public class AprsBeaconService : IDisposable
             return;
 
         _cts = new CancellationTokenSource();
+        CancellationToken token = _cts.Token;
         // Limits the period to one minute through one day; e.g. 0 becomes 1.
         int intervalMinutes = Math.Clamp(settings.BeaconIntervalMinutes, 1, 1440);
-        _ = Task.Run(() => RunLoopAsync(settings, intervalMinutes, _cts.Token));
+        _ = Task.Run(() => RunLoopAsync(settings, intervalMinutes, token));
     }
 
     public void Stop()

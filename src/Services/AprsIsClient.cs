@@ -72,7 +72,8 @@ public class AprsIsClient : IDisposable
         _watchedCallsigns = NormalizeCalls(watchedCallsigns);
 
         _cts = new CancellationTokenSource();
-        _runTask = Task.Run(() => RunLoopAsync(_cts.Token));
+        CancellationToken token = _cts.Token;
+        _runTask = Task.Run(() => RunLoopAsync(token));
     }
 
     public async Task UpdateFilterAsync(
@@ -179,10 +180,10 @@ public class AprsIsClient : IDisposable
                 while (!ct.IsCancellationRequested)
                 {
                     string? line = await reader.ReadLineAsync(ct);
-                    // The server closed the stream; leaving the loop disposes the socket and
-                    // reconnects at once, with no delay.
+                    // The server closed the stream; the catch below marks the client disconnected
+                    // and reconnects after the backoff delay.
                     if (line is null)
-                        break;
+                        throw new IOException("Server closed the connection");
 
                     RawLineReceived?.Invoke(line);
                     // Server lines starting with '#' go to the raw event only.

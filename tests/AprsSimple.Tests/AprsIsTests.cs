@@ -106,6 +106,12 @@ public class AprsIsTests
         Assert.Equal("user AA1AA pass 12345 vers BeaconEarWin 0.22 filter g/AA1AA g/ODC b/BB2BB/AA1AA", login);
         await Until(() => statuses.Contains("Connected (AA1AA · TX/RX)"));
         Assert.Contains($"Connecting to 127.0.0.1:{port}...", statuses);
+
+        // The server closes the stream; the listener stays open but answers no new banner.
+        peer.Close();
+        await Until(() => !client.IsConnected);
+        Assert.False(await client.SendPacketAsync("AA1AA>APRS,TCPIP*:>test"));
+        Assert.Contains(statuses, s => s.EndsWith("Reconnecting in 2s..."));
         listener.Stop();
     }
 
