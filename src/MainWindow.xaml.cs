@@ -50,8 +50,8 @@ namespace AprsSimple
             // events, which are marshalled below. The callsign and channel are read at the moment
             // the message arrives.
             _aprsClient.MessageReceived += msg => _ = _msgManager.HandleIncomingAsync(msg, _settings.MyCallsign, _settings.GroupChannel);
-            _msgManager.IncomingMessageReceived += omsg => Dispatcher.Invoke(() => ShowIncomingMessage(omsg));
-            _msgManager.GroupMessageReceived += omsg => Dispatcher.Invoke(() => ShowGroupMessage(omsg));
+            _msgManager.IncomingMessageReceived += msg => Dispatcher.Invoke(() => ShowIncomingMessage(msg));
+            _msgManager.GroupMessageReceived += msg => Dispatcher.Invoke(() => ShowGroupMessage(msg));
             _msgManager.MessageAckUpdated += (msgId, toCall, badge, isAcked) => Dispatcher.Invoke(() =>
             {
                 // Keys are stored trimmed and upper-case, matching OpenChatWindow and
@@ -99,7 +99,7 @@ namespace AprsSimple
             }
         }
 
-        private async System.Threading.Tasks.Task AutoDetectLocationAsync()
+        private async Task AutoDetectLocationAsync()
         {
             LastPacketText.Text = "Detecting coordinates...";
             var loc = await LocationService.DetectAsync();
@@ -329,7 +329,7 @@ namespace AprsSimple
             return win;
         }
 
-        private async void ShowGroupMessage(AprsSimple.Services.AprsMessagePacket msg)
+        private async void ShowGroupMessage(AprsMessagePacket msg)
         {
             LastPacketText.Text = $"#{_settings.GroupChannel} <{msg.FromCall}> {msg.Text}";
 
@@ -417,7 +417,7 @@ namespace AprsSimple
             return win;
         }
 
-        private async void ShowIncomingMessage(AprsSimple.Services.AprsMessagePacket msg)
+        private async void ShowIncomingMessage(AprsMessagePacket msg)
         {
             LastPacketText.Text = "Msg from " + msg.FromCall + ": " + msg.Text;
             
@@ -540,7 +540,7 @@ namespace AprsSimple
             }
         }
 
-        private async System.Threading.Tasks.Task AddCallsignAsync()
+        private async Task AddCallsignAsync()
         {
             // Callsigns are stored trimmed and upper-case. A duplicate only clears the box.
             var call = NewCallTextBox.Text.Trim().ToUpperInvariant();
@@ -675,7 +675,7 @@ namespace AprsSimple
             int volPct = ComputeAlertVolumePercent(station, dist);
 
             // NEAR zone
-            double? nearMax = station.MaxDistanceKm ?? (station.MinDistanceKm.HasValue ? (double?)null : _settings.AlertDistanceKm);
+            double? nearMax = station.MaxDistanceKm ?? (station.MinDistanceKm.HasValue ? null : _settings.AlertDistanceKm);
             // The near zone radius comes from the station's MaxDistanceKm if set. If only
             // MinDistanceKm is set there is no near zone at all. With neither set, the global
             // AlertDistanceKm applies.

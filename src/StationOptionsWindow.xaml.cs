@@ -72,10 +72,10 @@ public partial class StationOptionsWindow : Window
         await TestZoneAsync(FarAlertTypeComboBox, FarVoiceComboBox, FarToneHzTextBox);
     }
 
-    private async System.Threading.Tasks.Task TestZoneAsync(System.Windows.Controls.ComboBox modeBox, System.Windows.Controls.ComboBox voiceBox, System.Windows.Controls.TextBox toneBox)
+    private async Task TestZoneAsync(System.Windows.Controls.ComboBox modeBox, System.Windows.Controls.ComboBox voiceBox, System.Windows.Controls.TextBox toneBox)
     {
         // SelectedIndex is -1 when nothing is selected; that case plays nothing.
-        var mode = (StationAlertType?)modeBox.SelectedIndex >= 0 ? (StationAlertType)modeBox.SelectedIndex : StationAlertType.Off;
+        var mode = modeBox.SelectedIndex >= 0 ? (StationAlertType)modeBox.SelectedIndex : StationAlertType.Off;
         if (mode == StationAlertType.Off) return;
 
         // Text that does not parse plays 880 Hz; parsed values are clamped, e.g. 5000 plays at
@@ -149,7 +149,7 @@ public partial class StationOptionsWindow : Window
             _station.MaxDistanceKm = maxKm;
         }
 
-        _station.AlertType = (StationAlertType?)AlertTypeComboBox.SelectedIndex >= 0 ? (StationAlertType)AlertTypeComboBox.SelectedIndex : StationAlertType.Off;
+        _station.AlertType = AlertTypeComboBox.SelectedIndex >= 0 ? (StationAlertType)AlertTypeComboBox.SelectedIndex : StationAlertType.Off;
         string? selectedVoice = VoiceComboBox.SelectedItem?.ToString();
         _station.CustomVoice = selectedVoice == GlobalVoiceLabel ? null : selectedVoice;
 
@@ -172,7 +172,7 @@ public partial class StationOptionsWindow : Window
         }
 
         // Nothing selected saves Tone + Voice, the same default Reset uses.
-        _station.FarAlertType = (StationAlertType?)FarAlertTypeComboBox.SelectedIndex >= 0 ? (StationAlertType)FarAlertTypeComboBox.SelectedIndex : StationAlertType.ToneVoice;
+        _station.FarAlertType = FarAlertTypeComboBox.SelectedIndex >= 0 ? (StationAlertType)FarAlertTypeComboBox.SelectedIndex : StationAlertType.ToneVoice;
         string? farVoice = FarVoiceComboBox.SelectedItem?.ToString();
         _station.FarVoice = farVoice == GlobalVoiceLabel ? null : farVoice;
 
