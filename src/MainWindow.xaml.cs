@@ -801,19 +801,19 @@ namespace AprsSimple
             // A drop is ignored while auto-sort is on.
             if (_settings.AutoSortByDistance) return;
 
-            if (e.Data.GetData(typeof(Models.WatchedStation)) is not Models.WatchedStation insertedStation) return;
+            if (e.Data.GetData(typeof(Models.WatchedStation)) is not Models.WatchedStation draggedStation) return;
 
             var target = FindAncestor<ListBoxItem>((DependencyObject)e.OriginalSource);
-            if (target?.DataContext is not Models.WatchedStation targetStation || insertedStation == targetStation) return;
+            if (target?.DataContext is not Models.WatchedStation targetStation || draggedStation == targetStation) return;
 
-            int removedIdx = _stations.IndexOf(insertedStation);
+            int draggedIdx = _stations.IndexOf(draggedStation);
             int targetIdx = _stations.IndexOf(targetStation);
 
-            if (removedIdx >= 0 && targetIdx >= 0)
+            if (draggedIdx >= 0 && targetIdx >= 0)
             {
                 // The dragged station takes the target's index, and the items between them shift
                 // by one.
-                _stations.Move(removedIdx, targetIdx);
+                _stations.Move(draggedIdx, targetIdx);
                 SaveCurrentSettings();
             }
         }

@@ -234,8 +234,8 @@ public partial class OptionsWindow : Window
 
         _settings.BeaconEnabled = BeaconEnabledCheckBox.IsChecked == true;
         // The value is kept between 1 minute and 1440 minutes (one day).
-        if (int.TryParse(BeaconIntervalTextBox.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var biv))
-            _settings.BeaconIntervalMinutes = Math.Clamp(biv, 1, 1440);
+        if (int.TryParse(BeaconIntervalTextBox.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var interval))
+            _settings.BeaconIntervalMinutes = Math.Clamp(interval, 1, 1440);
 
         var symTable = SymbolTableTextBox.Text.Trim();
         var symCode = SymbolCodeTextBox.Text.Trim();

@@ -56,7 +56,7 @@ public class SpeechToTextService : IDisposable
             if (!Directory.Exists(ModelDir))
             {
                 statusCallback?.Invoke("Downloading offline voice model (~40 MB, one-time)...");
-                if (!await DownloadModelStaticAsync(statusCallback))
+                if (!await DownloadModelAsync(statusCallback))
                     return false;
             }
 
@@ -210,7 +210,7 @@ public class SpeechToTextService : IDisposable
         finally { _opLock.Release(); }
     }
 
-    private static async Task<bool> DownloadModelStaticAsync(Action<string>? statusCallback)
+    private static async Task<bool> DownloadModelAsync(Action<string>? statusCallback)
     {
         // The archive sits beside the model and is deleted in finally, whether the download
         // succeeded or not.
